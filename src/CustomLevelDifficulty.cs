@@ -528,7 +528,7 @@ namespace Fendavex.CustomLevelDifficulty
                     {
                         // If deserialization yields null, the ban checks return false and
                         // OnLevelEnter would fail on the null data.
-                        GameInfo.DifficultyData = System.Text.Json.JsonSerializer.Deserialize<DifficultyData>(System.IO.File.ReadAllText(path));
+                        GameInfo.DifficultyData = System.Text.Json.JsonSerializer.Deserialize<DifficultyData>(System.IO.File.ReadAllText(path), new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
                     }
                 }
 

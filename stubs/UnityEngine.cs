@@ -16,11 +16,11 @@ namespace UnityEngine
 
     public class Object
     {
-        private static readonly List<Object> kept = new List<Object>();
-
+        /// <summary>
+        /// The stand-in loads no scenes, so every object already survives them.
+        /// </summary>
         public static void DontDestroyOnLoad(Object target)
         {
-            kept.Add(target);
         }
     }
 

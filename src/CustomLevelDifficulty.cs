@@ -453,7 +453,7 @@ namespace Fendavex.CustomLevelDifficulty
         }
 
         /// <summary>
-        /// Applies the first tier-matching override whose expedition is not excluded. Later matches
+        /// Applies every tier-matching override whose expedition is not excluded. Later matches
         /// overwrite the earlier ones, so the last match wins.
         /// </summary>
         private static void OnLevelEnter()
